@@ -205,18 +205,17 @@ namespace WindowsApplication1
             // store would show one blank row.
             if (sList != "")
             {
-                // The separator is the second character of Environment.NewLine. On Windows that is
-                // "\r\n", so the separator is the line feed.
-                string[] arList = sList.Split(System.Environment.NewLine.Substring(1,1).ToCharArray());
+                // The separator is the line feed.
+                string[] arList = sList.Split("\n".ToCharArray());
 
                 sList = Program.ReadReg("DistGroupsAddr");
-                string[] arList2 = sList.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                string[] arList2 = sList.Split("\n".ToCharArray());
 
                 sList = Program.ReadReg("DistGroupsType");
-                string[] arList3 = sList.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                string[] arList3 = sList.Split("\n".ToCharArray());
 
                 sList = Program.ReadReg("SendAs");
-                string[] arList4 = sList.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                string[] arList4 = sList.Split("\n".ToCharArray());
 
                 int i;
                 // Row i takes element i of each list. When a companion list is shorter, the
@@ -250,7 +249,7 @@ namespace WindowsApplication1
                 // throws inside the try and leaves the box as it was. Setting Checked raises
                 // CheckedChanged only when the value changes, and that handler writes the flag
                 // back.
-                arList1 = Program.ReadReg("HandleInternal").Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                arList1 = Program.ReadReg("HandleInternal").Split("\n".ToCharArray());
                 this.checkBox1.Checked = arList1[0].Equals("True", StringComparison.CurrentCultureIgnoreCase);
             }
             catch 
@@ -258,7 +257,7 @@ namespace WindowsApplication1
 
             try
             {
-                arList1 = Program.ReadReg("HandlePrivateSubjectPrefix").Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                arList1 = Program.ReadReg("HandlePrivateSubjectPrefix").Split("\n".ToCharArray());
                 this.checkBox3.Checked = arList1[0].Equals("True", StringComparison.CurrentCultureIgnoreCase);
             }
             catch 
@@ -266,7 +265,7 @@ namespace WindowsApplication1
 
             try
             {
-                arList1 = Program.ReadReg("HandleAnySensitivity").Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                arList1 = Program.ReadReg("HandleAnySensitivity").Split("\n".ToCharArray());
                 // Checked does not raise CheckedChanged when the value stays the same, so the
                 // handler is called directly to refresh label1. A null sender tells it not to
                 // write the flag back.
@@ -306,23 +305,23 @@ namespace WindowsApplication1
                 sList4 += this.listView1.Items[i].SubItems[3].Text;
                 if (i < this.listView1.Items.Count - 1)
                 {
-                    sList += System.Environment.NewLine.Substring(1, 1);
-                    sList2 += System.Environment.NewLine.Substring(1, 1);
-                    sList3 += System.Environment.NewLine.Substring(1, 1);
-                    sList4 += System.Environment.NewLine.Substring(1, 1);
+                    sList += "\n";
+                    sList2 += "\n";
+                    sList3 += "\n";
+                    sList4 += "\n";
                 }
             }
 
-            string[] arList1 = sList.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+            string[] arList1 = sList.Split("\n".ToCharArray());
             Program.WriteReg("DistGroups", arList1);
 
-            arList1 = sList2.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+            arList1 = sList2.Split("\n".ToCharArray());
             Program.WriteReg("DistGroupsAddr", arList1);
 
-            arList1 = sList3.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+            arList1 = sList3.Split("\n".ToCharArray());
             Program.WriteReg("DistGroupsType", arList1);
 
-            arList1 = sList4.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+            arList1 = sList4.Split("\n".ToCharArray());
             Program.WriteReg("SendAs", arList1);
         }
 
@@ -471,8 +470,8 @@ namespace WindowsApplication1
         {
             // "True\n" splits into {"True", ""}, so the stored list holds two elements.
             // RestoreSettings reads only the first.
-            string sValue = this.checkBox1.Checked.ToString() + Environment.NewLine.Substring(1,1);
-            string[] arList1 = sValue.Split(Environment.NewLine.Substring(1, 1).ToCharArray());
+            string sValue = this.checkBox1.Checked.ToString() + "\n";
+            string[] arList1 = sValue.Split("\n".ToCharArray());
             Program.WriteReg("HandleInternal", arList1);
         }
 
@@ -483,12 +482,12 @@ namespace WindowsApplication1
         private void checkBox2_CheckedChanged(System.Object sender, System.EventArgs e)
         {
             bool blnChecked = this.checkBox2.Checked;
-            string sValue = blnChecked.ToString() + Environment.NewLine.Substring(1, 1);
-            string sValue2 = this.checkBox3.Checked.ToString() + Environment.NewLine.Substring(1, 1);
+            string sValue = blnChecked.ToString() + "\n";
+            string sValue2 = this.checkBox3.Checked.ToString() + "\n";
 
-            if (sValue == "True" + Environment.NewLine.Substring(1, 1))
+            if (sValue == "True" + "\n")
             {
-                if (sValue2 == "True" + Environment.NewLine.Substring(1, 1))
+                if (sValue2 == "True" + "\n")
                 {
                     this.label1.Text = "Members of the listed groups will send messages with any sensitivity level whose subject line is NOT started with 'Private:' prefix on behalf of the group";
                 }
@@ -499,7 +498,7 @@ namespace WindowsApplication1
             }
             else
             {
-                if (sValue2 == "True" + Environment.NewLine.Substring(1, 1))
+                if (sValue2 == "True" + "\n")
                 {
                     this.label1.Text = "Members of the listed groups will send only messages with normal sensitivity level whose subject line is NOT started with 'Private:' prefix on behalf of the group";
                 }
@@ -512,7 +511,7 @@ namespace WindowsApplication1
             // written back then.
             if (sender != null)
             {
-                string[] arList1 = sValue.Split(Environment.NewLine.Substring(1, 1).ToCharArray());
+                string[] arList1 = sValue.Split("\n".ToCharArray());
                 Program.WriteReg("HandleAnySensitivity", arList1);
             }
         }
@@ -525,12 +524,12 @@ namespace WindowsApplication1
         private void checkBox3_CheckedChanged(System.Object sender, System.EventArgs e)
         {
             bool blnChecked = this.checkBox3.Checked;
-            string sValue = blnChecked.ToString() + System.Environment.NewLine.Substring(1, 1);
-            string sValue2 = this.checkBox2.Checked.ToString() + System.Environment.NewLine.Substring(1, 1);
+            string sValue = blnChecked.ToString() + "\n";
+            string sValue2 = this.checkBox2.Checked.ToString() + "\n";
             
-            if (sValue2 == "True" + Environment.NewLine.Substring(1, 1))
+            if (sValue2 == "True" + "\n")
             {
-                if (sValue == "True" + Environment.NewLine.Substring(1, 1))
+                if (sValue == "True" + "\n")
                 {
                     this.label1.Text = "Members of the listed groups will send messages with any sensitivity level whose subject line is NOT started with 'Private:' prefix on behalf of the group";
                 }
@@ -541,7 +540,7 @@ namespace WindowsApplication1
             }
             else
             {
-                if (sValue == "True" + System.Environment.NewLine.Substring(1, 1))
+                if (sValue == "True" + "\n")
                 {
                     this.label1.Text = "Members of the listed groups will send only messages with normal sensitivity level whose subject line is NOT started with 'Private:' prefix on behalf of the group";
                 }
@@ -551,7 +550,7 @@ namespace WindowsApplication1
                 }
             }
 
-            string[] arList1 = sValue.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+            string[] arList1 = sValue.Split("\n".ToCharArray());
             Program.WriteReg("HandlePrivateSubjectPrefix", arList1);
         }
 

@@ -10,6 +10,7 @@ namespace WindowsApplication1
     {
         private static string sSubKey = @"SOFTWARE\GarnoVo\SendAsGroup";
         public static string sAppName = "SendAsGroup";
+        public static string sSetupTitle = sAppName + " setup";
 
         /// <summary>
         /// The main entry point for the application.
@@ -60,10 +61,10 @@ namespace WindowsApplication1
             {
                 try
                 {
-                    // The name is upper-cased before lookup. Only a multi-string value passes the
-                    // string[] cast. A missing value gives null, which fails in the loop, and a
+                    // The value is read under the name it was written with. Only a multi-string
+                    // value passes the string[] cast. A missing value gives null, which fails in the loop, and a
                     // value of another type fails the cast. Either way the catch returns "".
-                    string[] s1 = (string[])sk1.GetValue(KeyName.ToUpper());
+                    string[] s1 = (string[])sk1.GetValue(KeyName);
                     string s2 = "";
                     int i = 0;
                     foreach (string s in s1)
@@ -71,9 +72,9 @@ namespace WindowsApplication1
                         s2 += s;
                         if (i < s1.GetUpperBound(0))
                         {
-                            // On Windows NewLine is "\r\n", so this adds only "\n". No separator
-                            // follows the last element: {"a","b"} becomes "a\nb".
-                            s2 += Environment.NewLine.Substring(1, 1);
+                            // The separator is the line feed. No separator follows the last
+                            // element: {"a","b"} becomes "a\nb".
+                            s2 += "\n";
                         }
                         i++;
                     }
