@@ -33,8 +33,9 @@ namespace WindowsApplication1
                     {
                         sName = ReadProperty(sr, "cn");
                     }
+                    string sGroupType = ReadProperty(sr, "groupType");
                     string sType = "Distribution group";
-                    if ((Convert.ToInt64(ReadProperty(sr, "groupType") == "" ? "0" : ReadProperty(sr, "groupType")) & 0x80000000) != 0)
+                    if (sGroupType != "" && (Convert.ToInt64(sGroupType) & 0x80000000) != 0)
                     {
                         sType = "Security group";
                     }
