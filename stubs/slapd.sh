@@ -26,5 +26,6 @@ directory $DIR
 access to * by * read
 CONF
 slapadd -q -f "$DIR/slapd.conf" -l "$HERE/directory.ldif"
+pkill -f "ldap://127.0.0.1:$PORT/" && sleep 1 || true
 slapd -f "$DIR/slapd.conf" -h "ldap://127.0.0.1:$PORT/"
 echo "LDAP://127.0.0.1:$PORT/dc=example,dc=org"
