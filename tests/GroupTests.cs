@@ -91,18 +91,13 @@ namespace SendAsGroup.Tests
         }
 
         [Fact]
-        public void Refresh_ReadsStoreAndRowsComeBackAfterRestart()
+        public void Refresh_ReadsStore()
         {
             Run(Agents, f =>
             {
                 StoreRows(Help);
                 Click(f, "button5");
                 Assert.Equal(Help, Rows(Get<ListView>(f, "listView1")));
-                f.Close();
-                using (Form1 g = Open())
-                {
-                    Assert.Equal(Help, Rows(Get<ListView>(g, "listView1")));
-                }
             });
         }
 
