@@ -682,8 +682,8 @@ namespace WindowsApplication1
 
         /// <summary>
         /// Runs one Exchange cmdlet line synchronously on the UI thread. On success it clears any
-        /// error, restarts the transport service if asked and re-reads the agents; on failure it
-        /// shows the exception text.
+        /// error, restarts the transport service if asked and re-reads the agents; on failure, its own
+        /// or the restart's, it shows the exception text.
         /// </summary>
         private void ExecPowerShellScript(string sCommand, bool blnRestart)
         {
@@ -753,8 +753,13 @@ namespace WindowsApplication1
                 ClearErr();
                 if (blnRestart)
                 {
-                    // The service gets 90000 ms in total for stopping and starting.
-                    RestartService("MSExchangeTransport", 90000);
+                    // The service gets 90000 ms in total for stopping and starting. A failure shows in
+                    // the error panel.
+                    sRes = RestartService("MSExchangeTransport", 90000);
+                    if (!string.IsNullOrEmpty(sRes))
+                    {
+                        ShowErr(sRes);
+                    }
                 }
                 // Re-reading the agents resets the captions and the status label that was set to
                 // yellow above.
@@ -769,9 +774,9 @@ namespace WindowsApplication1
 
         /// <summary>
         /// Stops the service and waits for Stopped, then starts it and waits for Running, with both
-        /// waits sharing one time budget.
+        /// waits sharing one time budget. It returns the failure text, or "" once the service runs.
         /// </summary>
-        private static void RestartService(string serviceName, int timeoutMilliseconds)
+        private static string RestartService(string serviceName, int timeoutMilliseconds)
         {
             ServiceController service = new ServiceController(serviceName);
             try
@@ -790,9 +795,11 @@ namespace WindowsApplication1
 
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                return "";
             }
-            catch
+            catch (Exception ex)
             {
+                return ex.ToString();
             }
         }
 

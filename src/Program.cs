@@ -31,8 +31,10 @@ namespace WindowsApplication1
             try
             {
                 RegistryKey rk = Registry.LocalMachine;
-                RegistryKey sk1 = rk.CreateSubKey(sSubKey);
-                sk1.SetValue(KeyName, Value);
+                using (RegistryKey sk1 = rk.CreateSubKey(sSubKey))
+                {
+                    sk1.SetValue(KeyName, Value);
+                }
                 return true;
             }
             catch
@@ -83,6 +85,10 @@ namespace WindowsApplication1
                 catch
                 {
                     return "";
+                }
+                finally
+                {
+                    sk1.Close();
                 }
             }
         }

@@ -104,6 +104,8 @@ namespace SendAsGroup.Tests
                 Click(f, "cmdEnableTA", Press("Yes"));
                 Assert.Equal("Running,LightGreen,Uninstall,Disable", Status(f));
                 Assert.StartsWith("SendAsGroup\tTrue\n", File.ReadAllText(Store));
+                // There is no transport service here: its failed restart is shown until Clear.
+                Get<Button>(f, "cmdRefreshTA").PerformClick();
                 Click(f, "cmdEnableTA", Press("Yes"));
                 Assert.Equal("Stopped,Red,Uninstall,Enable", Status(f));
             });
