@@ -42,7 +42,7 @@ namespace WindowsApplication1
             // that header.
             this.listViewTA.ListViewItemSorter = lvwColumnSorterTA;
 
-            toolStripStatusLabelEmpty.Text = "Version " + System.Windows.Forms.Application.ProductVersion;
+            toolStripStatusLabelStatus.Text = "Version " + System.Windows.Forms.Application.ProductVersion;
         }
 
         private void Form1_Load(System.Object sender, System.EventArgs e)
@@ -79,9 +79,9 @@ namespace WindowsApplication1
             if (dr == System.Windows.Forms.DialogResult.OK)
             {
                 System.Windows.Forms.ListViewItem li = null;
-                System.Windows.Forms.ListViewItem foundItem = null;
+                System.Windows.Forms.ListViewItem newItem = null;
                 int idx = 0;
-                int liCnt = 0;
+                int lastIdx = 0;
 
                 for (int i = 0; i < frmAdGroups.listView2.SelectedItems.Count; i++)
                 {
@@ -105,14 +105,14 @@ namespace WindowsApplication1
                     }
                     if (idx > this.listView1.Items.Count - 1)
                     {
-                        foundItem = this.listView1.Items.Add(li.Text);
+                        newItem = this.listView1.Items.Add(li.Text);
 
                         // Copies the columns from 1 onward (address, type). Column 0 is already
                         // the item text.
                         idx = 1;
                         while (idx < li.SubItems.Count)
                         {
-                            foundItem.SubItems.Add(li.SubItems[idx].Text);
+                            newItem.SubItems.Add(li.SubItems[idx].Text);
                             idx++;
                         }
 
@@ -128,23 +128,23 @@ namespace WindowsApplication1
                         dr = frmSetSA.ShowDialog();
                         if (dr == System.Windows.Forms.DialogResult.OK)
                         {
-                            foundItem.SubItems.Add(frmSetSA.textBoxSA.Text);
+                            newItem.SubItems.Add(frmSetSA.textBoxSA.Text);
                         }
                         else
                         {
                             // On cancel the default is still stored, so every new row gets the
                             // fourth column that SaveSettings reads.
-                            foundItem.SubItems.Add(li.Text + " <" + li.SubItems[1].Text + ">");
+                            newItem.SubItems.Add(li.Text + " <" + li.SubItems[1].Text + ">");
                         }
                         // The round trip rebuilds listView1 from storage, which clears the
                         // selection. The new row is last, so it is reselected by index.
                         SaveSettings();
                         RestoreSettings();
-                        liCnt = this.listView1.Items.Count - 1;
+                        lastIdx = this.listView1.Items.Count - 1;
                         try
                         {
-                            this.listView1.Items[liCnt].Selected = true;
-                            this.listView1.Items[liCnt].EnsureVisible();
+                            this.listView1.Items[lastIdx].Selected = true;
+                            this.listView1.Items[lastIdx].EnsureVisible();
                         }
                         catch { }
                     }
@@ -599,7 +599,7 @@ namespace WindowsApplication1
             // A LightGreen status means the agent was found and enabled. Only then does the action
             // ask for confirmation and restart the transport service; otherwise it runs at once
             // with no restart.
-            bool blnRestart = toolStripStatusLabelEmpty.BackColor == System.Drawing.Color.LightGreen;
+            bool blnRestart = toolStripStatusLabelStatus.BackColor == System.Drawing.Color.LightGreen;
             System.Windows.Forms.DialogResult dr = System.Windows.Forms.DialogResult.Yes;
             if (blnRestart)
             {
@@ -689,8 +689,8 @@ namespace WindowsApplication1
         {
 
             string sRes = "";
-            toolStripStatusLabelEmpty.BackColor = System.Drawing.Color.Yellow;
-            toolStripStatusLabelEmpty.Text = "Please wait...";
+            toolStripStatusLabelStatus.BackColor = System.Drawing.Color.Yellow;
+            toolStripStatusLabelStatus.Text = "Please wait...";
             // Refresh paints the yellow "Please wait..." label now, because the rest of the method
             // blocks the message loop.
             this.Refresh();
@@ -822,7 +822,7 @@ namespace WindowsApplication1
         /// Any change enables Prioritize. PopulateTransportAgents disables it again after setting
         /// the value itself.
         /// </summary>
-        private void numericUpDownPrioptityTA_ValueChanged(object sender, EventArgs e)
+        private void numericUpDownPriorityTA_ValueChanged(object sender, EventArgs e)
         {
             cmdPrioritizeTA.Enabled = true;
         }
@@ -836,7 +836,7 @@ namespace WindowsApplication1
         {
             bool blnRestart = false;
             System.Windows.Forms.DialogResult dr = System.Windows.Forms.DialogResult.Yes;
-            if (toolStripStatusLabelEmpty.BackColor == System.Drawing.Color.LightGreen)
+            if (toolStripStatusLabelStatus.BackColor == System.Drawing.Color.LightGreen)
             {
                 dr = System.Windows.Forms.MessageBox.Show("Are you sure you want to perform this action?\nChanging priopity of Transport agent '" + Program.sAppName + "'.\nService 'MSExchangeTransport' will be restarted for the change to take effect.", 
                                                              Program.sSetupTitle, 
@@ -846,7 +846,7 @@ namespace WindowsApplication1
             }
             if (dr == System.Windows.Forms.DialogResult.Yes)
             {
-                string sComm = "Set-TransportAgent -Identity \"" + Program.sAppName + "\" -Priority " + this.numericUpDownPrioptityTA.Value.ToString().Trim();
+                string sComm = "Set-TransportAgent -Identity \"" + Program.sAppName + "\" -Priority " + this.numericUpDownPriorityTA.Value.ToString().Trim();
                 ExecPowerShellScript(sComm, blnRestart);
             }
             else
@@ -925,27 +925,27 @@ namespace WindowsApplication1
                         }
                         else
                         {
-                            foreach (PSObject invoke in reply)
+                            foreach (PSObject agent in reply)
                             {
-                                string TAIdentity = invoke.Members["Identity"].Value.ToString();
+                                string TAIdentity = agent.Members["Identity"].Value.ToString();
                                 System.Windows.Forms.ListViewItem TAli = new System.Windows.Forms.ListViewItem(TAIdentity);
                                 TAli.ImageKey = "ta";
 
                                 // Enabled is cast directly to bool. Priority is read inside a try,
                                 // so a missing or non-int value leaves 0, which shows as an empty
                                 // cell and is not counted toward the maximum.
-                                bool blnTAEnbaled = (bool)invoke.Members["Enabled"].Value;
-                                string sTAEnbaled = "Enabled";
-                                if (!blnTAEnbaled)
+                                bool blnTAEnabled = (bool)agent.Members["Enabled"].Value;
+                                string sTAEnabled = "Enabled";
+                                if (!blnTAEnabled)
                                 {
-                                    sTAEnbaled = "Disabled";
+                                    sTAEnabled = "Disabled";
                                 }
-                                TAli.SubItems.Add(sTAEnbaled);
+                                TAli.SubItems.Add(sTAEnabled);
                                 string sPriority = "";
                                 int iPriority = 0;
                                 try
                                 {
-                                    iPriority = (int)invoke.Members["Priority"].Value;
+                                    iPriority = (int)agent.Members["Priority"].Value;
                                 }
                                 catch { }
                                 if (iPriority > 0)
@@ -966,7 +966,7 @@ namespace WindowsApplication1
                                 if (string.Compare(TAIdentity, Program.sAppName, true) == 0)
                                 {
                                     TAli.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold);
-                                    if (sTAEnbaled == "Enabled")
+                                    if (sTAEnabled == "Enabled")
                                     {
                                         TAli.BackColor = Color.LightGreen;
                                     }
@@ -998,9 +998,9 @@ namespace WindowsApplication1
                 cmdEnableTA.Text = "Enable";
                 cmdEnableTA.Enabled = false;
                 cmdPrioritizeTA.Enabled = false;
-                numericUpDownPrioptityTA.Enabled = false;
-                toolStripStatusLabelEmpty.Text = "Stopped";
-                toolStripStatusLabelEmpty.BackColor = System.Drawing.Color.Red;
+                numericUpDownPriorityTA.Enabled = false;
+                toolStripStatusLabelStatus.Text = "Stopped";
+                toolStripStatusLabelStatus.BackColor = System.Drawing.Color.Red;
             }
             else
             {
@@ -1010,27 +1010,27 @@ namespace WindowsApplication1
                 this.listViewTA.Focus();
                 cmdInstallTA.Text = "Uninstall";
                 cmdEnableTA.Enabled = true;
-                numericUpDownPrioptityTA.Enabled = true;
+                numericUpDownPriorityTA.Enabled = true;
                 // The spinner range runs from 1 to the highest listed priority; with priorities 1
                 // to 3 it allows 1 to 3. Setting Value raises ValueChanged, which enables
                 // Prioritize, so disabling it must come after.
-                numericUpDownPrioptityTA.Minimum = 1;
-                numericUpDownPrioptityTA.Maximum = maxPriority;
-                numericUpDownPrioptityTA.Value = int.Parse(this.listViewTA.Items[idx].SubItems[2].Text);
+                numericUpDownPriorityTA.Minimum = 1;
+                numericUpDownPriorityTA.Maximum = maxPriority;
+                numericUpDownPriorityTA.Value = int.Parse(this.listViewTA.Items[idx].SubItems[2].Text);
                 cmdPrioritizeTA.Enabled = false;
                 // The LightGreen Running status set here is what cmdInstallTA_Click and
                 // cmdPrioritizeTA_Click test to decide on a confirmation and a restart.
                 if (this.listViewTA.Items[idx].SubItems[1].Text == "Enabled")
                 {
                     cmdEnableTA.Text = "Disable";
-                    toolStripStatusLabelEmpty.Text = "Running";
-                    toolStripStatusLabelEmpty.BackColor = System.Drawing.Color.LightGreen;
+                    toolStripStatusLabelStatus.Text = "Running";
+                    toolStripStatusLabelStatus.BackColor = System.Drawing.Color.LightGreen;
                 }
                 else
                 {
                     cmdEnableTA.Text = "Enable";
-                    toolStripStatusLabelEmpty.Text = "Stopped";
-                    toolStripStatusLabelEmpty.BackColor = System.Drawing.Color.Red;
+                    toolStripStatusLabelStatus.Text = "Stopped";
+                    toolStripStatusLabelStatus.BackColor = System.Drawing.Color.Red;
                 }
             }
             EndAction();

@@ -18,7 +18,7 @@ namespace SendAsGroup.Tests
 
         private static string Status(Form1 f)
         {
-            ToolStripStatusLabel label = Get<ToolStripStatusLabel>(f, "toolStripStatusLabelEmpty");
+            ToolStripStatusLabel label = Get<ToolStripStatusLabel>(f, "toolStripStatusLabelStatus");
             return label.Text + "," + label.BackColor.Name + "," + Get<Button>(f, "cmdInstallTA").Text + "," + Get<Button>(f, "cmdEnableTA").Text;
         }
 
@@ -32,13 +32,13 @@ namespace SendAsGroup.Tests
                 Assert.Equal(Color.LightGreen, list.Items[2].BackColor);
                 Assert.True(list.Items[2].Font.Bold);
                 Assert.Equal("Running,LightGreen,Uninstall,Disable", Status(f));
-                Assert.Equal(3, Get<NumericUpDown>(f, "numericUpDownPrioptityTA").Value);
+                Assert.Equal(3, Get<NumericUpDown>(f, "numericUpDownPriorityTA").Value);
 
                 File.WriteAllText(Store, "SendAsGroup\tFalse\n" + Agents);
                 Get<Button>(f, "cmdRefreshTA").PerformClick();
                 Assert.Equal(Color.Yellow, list.Items[0].BackColor);
                 Assert.Equal("Stopped,Red,Uninstall,Enable", Status(f));
-                Assert.Equal(1, Get<NumericUpDown>(f, "numericUpDownPrioptityTA").Value);
+                Assert.Equal(1, Get<NumericUpDown>(f, "numericUpDownPriorityTA").Value);
             });
         }
 
@@ -116,7 +116,7 @@ namespace SendAsGroup.Tests
         {
             Run("SendAsGroup\tTrue\n" + Agents, f =>
             {
-                NumericUpDown priority = Get<NumericUpDown>(f, "numericUpDownPrioptityTA");
+                NumericUpDown priority = Get<NumericUpDown>(f, "numericUpDownPriorityTA");
                 priority.Value = 3;
                 Click(f, "cmdPrioritizeTA", Press("No"));
                 Assert.Equal(1, priority.Value);

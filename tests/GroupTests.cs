@@ -96,7 +96,7 @@ namespace SendAsGroup.Tests
             Run(Agents, f =>
             {
                 StoreRows(Help);
-                Click(f, "button5");
+                Click(f, "cmdRefreshRules");
                 Assert.Equal(Help, Rows(Get<ListView>(f, "listView1")));
             });
         }
@@ -147,7 +147,7 @@ namespace SendAsGroup.Tests
             {
                 StoreRows(Sales, Staff);
                 Program.WriteReg("DistGroupsType", new[] { "Distribution group" });
-                Click(f, "button5");
+                Click(f, "cmdRefreshRules");
                 Assert.Equal("Sales,sales@example.org,Distribution group,Sales <sales@example.org>;Staff,staff@example.org,Staff <staff@example.org>",
                     Rows(Get<ListView>(f, "listView1")));
             });
@@ -220,7 +220,7 @@ namespace SendAsGroup.Tests
             Run(Agents, f =>
             {
                 StoreRows(rows);
-                Click(f, "button5");
+                Click(f, "cmdRefreshRules");
                 body(f);
             });
         }
