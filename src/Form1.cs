@@ -33,7 +33,7 @@ namespace WindowsApplication1
         public Form1()
         {
             InitializeComponent();
-            this.Text = Program.sAppName + " setup";
+            this.Text = Program.sSetupTitle;
             this.Text += " (DEMO)";
 
             lvwColumnSorterTA = new ListViewColumnSorter();
@@ -161,8 +161,7 @@ namespace WindowsApplication1
         {
             if (this.listView1.SelectedItems.Count > 0)
             {
-                System.Windows.Forms.ListViewItem li = null;
-                li = this.listView1.SelectedItems[0];
+                System.Windows.Forms.ListViewItem li = this.listView1.SelectedItems[0];
 
                 int idx = li.Index;
                 Form3 frmSetSA = new Form3();
@@ -444,7 +443,7 @@ namespace WindowsApplication1
         {
             if (this.listView1.SelectedItems.Count > 0)
             {
-                System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete selection?", Program.sAppName + " setup", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete selection?", Program.sSetupTitle, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Exclamation);
                 if (dr == System.Windows.Forms.DialogResult.Yes)
                 {
                     this.listView1.SelectedItems[0].Remove();
@@ -456,7 +455,7 @@ namespace WindowsApplication1
 
         private void cmdDeleteAll_Click(System.Object sender, System.EventArgs e)
         {
-            System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete all items in the list?", Program.sAppName + " setup", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Exclamation);
+            System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete all items in the list?", Program.sSetupTitle, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Exclamation);
             if (dr == System.Windows.Forms.DialogResult.Yes)
             {
                 this.listView1.Items.Clear();
@@ -481,8 +480,7 @@ namespace WindowsApplication1
         /// </summary>
         private void checkBox2_CheckedChanged(System.Object sender, System.EventArgs e)
         {
-            bool blnChecked = this.checkBox2.Checked;
-            string sValue = blnChecked.ToString() + "\n";
+            string sValue = this.checkBox2.Checked.ToString() + "\n";
             string sValue2 = this.checkBox3.Checked.ToString() + "\n";
 
             if (sValue == "True" + "\n")
@@ -523,8 +521,7 @@ namespace WindowsApplication1
         /// </summary>
         private void checkBox3_CheckedChanged(System.Object sender, System.EventArgs e)
         {
-            bool blnChecked = this.checkBox3.Checked;
-            string sValue = blnChecked.ToString() + "\n";
+            string sValue = this.checkBox3.Checked.ToString() + "\n";
             string sValue2 = this.checkBox2.Checked.ToString() + "\n";
             
             if (sValue2 == "True" + "\n")
@@ -921,7 +918,6 @@ namespace WindowsApplication1
                         {
                             System.Windows.Forms.ListViewItem TAli = new System.Windows.Forms.ListViewItem("<none>");
                             this.listViewTA.Items.Add(TAli);
-                            TAli = null;
                         }
                         else
                         {
@@ -976,7 +972,6 @@ namespace WindowsApplication1
                                     }
                                     idx = TAli.Index;                                
                                 }
-                                TAli = null;
                             }
                         }
                     }
