@@ -679,8 +679,8 @@ namespace WindowsApplication1
 
         /// <summary>
         /// Runs one Exchange cmdlet line synchronously on the UI thread. On success it clears any
-        /// error, restarts the transport service if asked and re-reads the agents; on failure, its own
-        /// or the restart's, it shows the exception text.
+        /// error, restarts the transport service if asked and re-reads the agents; on failure, its
+        /// own or the restart's, it shows the exception text.
         /// </summary>
         private void ExecPowerShellScript(string sCommand, bool blnRestart)
         {
@@ -750,8 +750,8 @@ namespace WindowsApplication1
                 ClearErr();
                 if (blnRestart)
                 {
-                    // The service gets 90000 ms in total for stopping and starting. A failure shows in
-                    // the error panel.
+                    // The service gets 90000 ms in total for stopping and starting. A failure
+                    // shows in the error panel.
                     sRes = RestartService("MSExchangeTransport", 90000);
                     if (!string.IsNullOrEmpty(sRes))
                     {
